@@ -120,7 +120,7 @@ public class OutboxEventPublisher : IOutboxEventPublisher
         var record = await _outboxStore.FindAsync(eventId, cancellationToken);
         // A missing record and a record of another kind both throw the same not-found error
         // instead of returning a failed result.
-        if (record is null || record.Kind != MessageKind.Event)
+        if (record is null || record.Kind != MessageKind.EventBus)
         {
             throw new InvalidOperationException($"Outbox event {eventId} was not found.");
         }
