@@ -21,6 +21,13 @@ internal static class IntegrationEventTypeResolver
             // When the full name has no exact match, a type with the same simple name is accepted,
             // e.g. "X.Y.OrderPaid" can match any OrderPaid integration event.
             var shortName = name.Contains('.') ? name.Split('.').Last() : name;
+            var exact = AppDomain.CurrentDomain.GetAssemblies()
+                .Select(assembly => assembly.GetType(name, throwOnError: false, ignoreCase: false))
+                .FirstOrDefault(t => t is not null && typeof(IntegrationEvent).IsAssignableFrom(t) && !t.IsAbstract);
+            if (exact is not null)
+            {
+                return exact;
+            }
 
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
@@ -33,7 +40,7 @@ internal static class IntegrationEventTypeResolver
                         // The first matching type in assembly load order wins, so two events
                         // sharing a simple name can resolve to either one.
                         type = GetLoadableTypes(assembly).FirstOrDefault(t =>
-                            typeof(IntegrationEvent).IsAssignableFrom(t)
+                            typeof(IntegrationEvent).IsAssignableFrom(t) && !t.IsAbstract
                             && (t.FullName == name || t.Name == shortName));
                     }
                 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Transactions;
 using Fake.EventBus.Distributed;
 using Fake.Messaging;
@@ -133,5 +135,11 @@ public class OutboxTests
 
         await transport.PublishAsync(new MessageEnvelope { TypeName = "Elsewhere.OrderShipped", Body = "{\"Carrier\":\"ship\"}" });
         Assert.Equal("ship", Assert.IsType<OrderShipped>(Assert.Single(TestHost.PhysicalBus(provider).Published)).Carrier);
+
+        // A later-loaded assembly holds the exact full name; the tests' own OrderPaid only shares the simple name.
+        var billingPaid = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Billing"), AssemblyBuilderAccess.Run)
+            .DefineDynamicModule("Billing").DefineType("Billing.OrderPaid", TypeAttributes.Public, typeof(IntegrationEvent)).CreateType();
+        await transport.PublishAsync(new MessageEnvelope { TypeName = "Billing.OrderPaid", Body = "{}" });
+        Assert.IsType(billingPaid, TestHost.PhysicalBus(provider).Published.Last());
     }
 }
