@@ -28,18 +28,18 @@ public static class MessagingOutboxExtensions
     {
         // Throws when no EF Core transaction is open, so an envelope is never enqueued outside the
         // caller's unit of work.
-        var t = dbContext.Database.CurrentTransaction
+        var transaction = dbContext.Database.CurrentTransaction
             ?? throw new InvalidOperationException(
                 "当前 DbContext 没有活动事务。请在 BeginTransaction 内调用此方法，或使用 TransactionScope。");
         var envelope = EventBusMessageFactory.Create(
             @event,
             routingKeyResolver,
-            t.TransactionId.ToString());
+            transaction.TransactionId.ToString());
         // The underlying DbTransaction goes to the store with the envelope so the outbox write can
         // join the caller's transaction.
         await store.EnqueueInTransactionAsync(
             envelope,
-            t.GetDbTransaction(),
+            transaction.GetDbTransaction(),
             cancellationToken);
     }
 
